@@ -104,7 +104,8 @@ namespace ComPowerShellAdapterLib
 
         PropertyInfo[] GetProperties()
         {
-            return this.Obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            // Indexed properties (a string's Chars, a list's Item) have no value without an index
+            return Array.FindAll(this.Obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public), property => property.GetIndexParameters().Length == 0);
         }
         #endregion Private Members
     }

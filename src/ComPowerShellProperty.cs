@@ -18,7 +18,7 @@ namespace ComPowerShellAdapterLib
         {
             get
             {
-                return this.Prop.GetType().AssemblyQualifiedName;
+                return this.Prop == null ? null : this.Prop.GetType().AssemblyQualifiedName;
             }
         }
 

@@ -92,6 +92,7 @@ namespace ComPowerShellAdapterLib {
 			try {
 				RunspaceInstance.Open();
 			} catch (Exception e) {
+				RunspaceInstance.Dispose();
 				// Wrapping every open failure lets the retry loop decide whether to try again.
 				throw new RunspaceOpenException(e);
 			}

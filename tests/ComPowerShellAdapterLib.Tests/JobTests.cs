@@ -157,6 +157,7 @@ namespace ComPowerShellAdapterLib.Tests
             IComPowerShellObject version = disk.GetProperty("Version").AsObject;
             Assert.Equal("1.2.3", version.Text);
             Assert.Equal(2, version.GetProperty("Minor").AsInteger);
+            Assert.Contains("Length", RuleTests.NamesOf(disk.GetProperty("Name").AsObject.GetPropertyNames()));
         }
 
         [Fact]
