@@ -54,14 +54,14 @@ namespace ComPowerShellAdapterLib
                     return result;
                 }
 
-                if (!this.IsRetriable(runError) || retryNumber == 5)
+                if (!this.IsRetriable(runError) || retryNumber == LibConfig.RetriesCount)
                 {
                     throw runError;
                 }
 
                 Trace.WriteLine(DateTime.Now.ToString("HH:mm:ss tt ") + "ComPowerShellPipeline.Run retry on error " + runError.ToString());
 
-                Thread.Sleep(30000);
+                Thread.Sleep(LibConfig.RetriesInterval);
                 retryNumber++;
             }
         }
