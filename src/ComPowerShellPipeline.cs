@@ -122,38 +122,31 @@ namespace ComPowerShellAdapterLib
         #region Retry logic
         bool IsRetriable(Exception error)
         {
-            InvalidPipelineStateException invalidPipelineStateError = error as InvalidPipelineStateException;
-            if (invalidPipelineStateError != null)
+            if (error is InvalidPipelineStateException)
             {
                 return true;
             }
-            InvalidRunspaceStateException invalidRunspaceStateError = error as InvalidRunspaceStateException;
-            if (invalidRunspaceStateError != null)
+            if (error is InvalidRunspaceStateException)
             {
                 return true;
             }
-            CmdletInvocationException cmdletInvocationError = error as CmdletInvocationException;
-            if (cmdletInvocationError != null)
+            if (error is CmdletInvocationException)
             {
                 return true;
             }
-            CmdletProviderInvocationException cmdletProviderInvocationError = error as CmdletProviderInvocationException;
-            if (cmdletProviderInvocationError != null)
+            if (error is CmdletProviderInvocationException)
             {
                 return true;
             }
-            PipelineStoppedException pipelineStoppedError = error as PipelineStoppedException;
-            if (pipelineStoppedError != null)
+            if (error is PipelineStoppedException)
             {
                 return true;
             }
-            IOException ioError = error as IOException;
-            if (ioError != null)
+            if (error is IOException)
             {
                 return true;
             }
-            SocketException socketError = error as SocketException;
-            if (socketError != null)
+            if (error is SocketException)
             {
                 return true;
             }
