@@ -76,8 +76,8 @@ namespace ComPowerShellAdapterLib
 
         static void SetupTrace()
         {
-            LibConfig.AdaperLogDetalization = Environment.GetEnvironmentVariable("COM_POWERSHELL_ADAPTER_LOG");
-            bool isTraceLogCreationEnabled = LibConfig.AdaperLogDetalization == "1" || LibConfig.AdaperLogDetalization == "2";
+            LibConfig.AdapterLogDetalization = Environment.GetEnvironmentVariable("COM_POWERSHELL_ADAPTER_LOG");
+            bool isTraceLogCreationEnabled = LibConfig.AdapterLogDetalization == "1" || LibConfig.AdapterLogDetalization == "2";
             if (!isTraceLogCreationEnabled)
             {
                 return;

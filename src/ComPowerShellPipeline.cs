@@ -182,7 +182,7 @@ namespace ComPowerShellAdapterLib
         {
             // Set COM_POWERSHELL_ADAPTER_LOG=1 to display only command text
             // Set COM_POWERSHELL_ADAPTER_LOG=2 to display command text and named parameters
-            switch(LibConfig.AdaperLogDetalization)
+            switch(LibConfig.AdapterLogDetalization)
             {
                 case "1":
                     return command.CommandText;

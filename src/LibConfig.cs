@@ -8,6 +8,6 @@ namespace ComPowerShellAdapterLib
         /// </summary>
         public const int RetriesInterval = 30000;
 
-        public static string AdaperLogDetalization;
+        public static string AdapterLogDetalization;
     }
 }

@@ -201,7 +201,7 @@ namespace ComPowerShellAdapterLib.Tests
             Trace.Listeners.Add(listener);
             try
             {
-                LibConfig.AdaperLogDetalization = "2";
+                LibConfig.AdapterLogDetalization = "2";
                 IComPowerShellPipeline pipeline = session.CreatePipeline();
                 pipeline.AddCommand("Write-Output").AddStringArrayParameter("InputObject", "logs;day", ';');
                 pipeline.Run();
@@ -209,14 +209,14 @@ namespace ComPowerShellAdapterLib.Tests
                 pipeline.AddCommand("Write-Output").AddNullParameter("InputObject");
                 pipeline.Run();
 
-                LibConfig.AdaperLogDetalization = "1";
+                LibConfig.AdapterLogDetalization = "1";
                 pipeline = session.CreatePipeline();
                 pipeline.AddCommand("Write-Output").AddStringParameter("InputObject", "plain");
                 pipeline.Run();
             }
             finally
             {
-                LibConfig.AdaperLogDetalization = null;
+                LibConfig.AdapterLogDetalization = null;
                 Trace.Listeners.Remove(listener);
             }
 
