@@ -68,7 +68,7 @@ namespace ComPowerShellAdapterLib
                 if (property.Value != null)
                 {
                     names.Add(property.Name);
-                };
+                }
             }
 
             return new ComPowerShellPropertyNameList(names);
