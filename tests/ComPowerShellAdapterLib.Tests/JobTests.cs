@@ -5,6 +5,7 @@ using System.IO;
 using System.Management.Automation;
 using System.Management.Automation.Remoting;
 using System.Management.Automation.Runspaces;
+using System.Threading;
 using Xunit;
 
 namespace ComPowerShellAdapterLib.Tests
@@ -183,8 +184,11 @@ namespace ComPowerShellAdapterLib.Tests
             IComPowerShellPipeline earlier = session.CreatePipeline();
             earlier.AddScript("'still here'");
 
-            string closedId = RunScript(session, "[runspace]::DefaultRunspace.InstanceId; [runspace]::DefaultRunspace.CloseAsync()")[0].Text;
-            Assert.NotEqual(closedId, RunScript(session, "[runspace]::DefaultRunspace.InstanceId")[0].Text);
+            // The closing pipeline is stopped by the close, and CloseAsync returns before it ends.
+            IComPowerShellObject closed = RunScript(session, "[runspace]::DefaultRunspace")[0];
+            RunScript(session, "[runspace]::DefaultRunspace.CloseAsync()");
+            Assert.True(SpinWait.SpinUntil(() => closed.GetProperty("RunspaceStateInfo").Text == "Closed", 10000));
+            Assert.NotEqual(closed.GetProperty("InstanceId").Text, RunScript(session, "[runspace]::DefaultRunspace.InstanceId")[0].Text);
 
             session.Close();
             Assert.Throws<ObjectDisposedException>(() => session.Close());
